@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Tekla.Technology.Licenses.Connection;
 using Tekla.Technology.Licenses;
 using Tekla.Technology.Licenses.LicenseBorrowTool.Properties;
-using Tekla.Technology.Licenses.MessageEngine;
 using Tekla.Technology.Licenses.LicenseBorrowTool;
 using Tekla.Technology.Licenses.Service;
 using System.Windows.Threading;

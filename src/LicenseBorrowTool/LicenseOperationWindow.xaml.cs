@@ -2,6 +2,7 @@
 // Project: LicenseBorrowTool
 
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -17,6 +18,20 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool
         public LicenseOperationWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// While the view model does not let the window close, the close is cancelled and the view
+        /// model tells the user why.
+        /// </summary>
+        private void WindowClosing(object sender, CancelEventArgs e)
+        {
+            ViewModelBase viewModel = DataContext as ViewModelBase;
+            if (viewModel != null && !viewModel.CanExecuteClosing())
+            {
+                e.Cancel = true;
+                viewModel.CancelClosing();
+            }
         }
 
         /// <summary>

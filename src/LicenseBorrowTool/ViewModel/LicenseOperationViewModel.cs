@@ -13,13 +13,9 @@ using System.Windows;
 using System.Windows.Markup;
 
 using Tekla.Technology.Licenses.Model;
-using Tekla.Technology.Licenses.LicenseBorrowTool.Reflection;
-using Tekla.Technology.Licenses.LicenseBorrowTool.Services;
 using Tekla.Technology.Licenses.Service;
 
 using Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel;
-using Tekla.Technology.Licenses.LicenseBorrowTool.MsgLib.Messages;
-using Tekla.Technology.Licenses.LicenseBorrowTool.MsgLib;
 
 namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
 {

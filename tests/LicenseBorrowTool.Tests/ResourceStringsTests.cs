@@ -1,0 +1,30 @@
+using Tekla.Technology.Licenses.LicenseBorrowTool;
+using Xunit;
+
+namespace Tekla.Technology.Licenses.Tests
+{
+    public class ResourceStringsTests
+    {
+        public ResourceStringsTests()
+        {
+            new ResourceStrings();
+        }
+
+        [Fact]
+        public void MissingKeysFallBackToTheirText()
+        {
+            Assert.Equal("English", ResourceStrings.CurrentUIStrings["UICode_LanguageNameInEnglish"]);
+            Assert.Null(ResourceStrings.CurrentUIStrings["UICode_NoSuchText"]);
+            Assert.Equal("No such text...", ResourceStrings.GetCode("UICode_", "No such text..."));
+            Assert.Equal("FlexNET_ErrorCode_9", ResourceStrings.GetCode("FlexNET_ErrorCode_9"));
+        }
+
+        [Fact]
+        public void ALanguageThatIsNotHeldIsRefused()
+        {
+            Assert.False(ResourceStrings.CurrentUIStrings.ChangeLanguage("xyz"));
+            Assert.Equal("English", ResourceStrings.CurrentUIStrings["UICode_LanguageNameInEnglish"]);
+            Assert.Null(ResourceStrings.CurrentUIStrings.GetStringInLanguage("UICode_LanguageNameInEnglish", "xyz"));
+        }
+    }
+}
