@@ -148,7 +148,7 @@ namespace Tekla.Technology.Licenses.Model
                     _borrowedLicenses.RemoveAt(position);
                     _borrowedLicenses.Add(license);
                 }
-                if (!string.IsNullOrEmpty(license.FulfillmentId))
+                else if (!string.IsNullOrEmpty(license.FulfillmentId))
                 {
                     _borrowedLicenses.Add(license);
                 }

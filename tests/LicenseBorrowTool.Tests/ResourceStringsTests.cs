@@ -26,5 +26,30 @@ namespace Tekla.Technology.Licenses.Tests
             Assert.Equal("English", ResourceStrings.CurrentUIStrings["UICode_LanguageNameInEnglish"]);
             Assert.Null(ResourceStrings.CurrentUIStrings.GetStringInLanguage("UICode_LanguageNameInEnglish", "xyz"));
         }
+    
+
+        [Fact]
+        public void ChangingToGermanSwitchesTheTextsAndBack()
+        {
+            ResourceStrings strings = ResourceStrings.CurrentUIStrings;
+            string changed = null;
+            strings.PropertyChanged += (sender, e) => changed = e.PropertyName;
+
+            Assert.True(strings.ChangeLanguage("deu"));
+            Assert.Equal("Item[]", changed);
+            Assert.Equal("German", strings["UICode_LanguageNameInEnglish"]);
+            Assert.Equal("Wird abgebrochen...", ResourceStrings.GetCode("UICode_", "Cancelling..."));
+
+            Assert.True(strings.ChangeLanguage("enu"));
+            Assert.Equal("English", strings["UICode_LanguageNameInEnglish"]);
+            Assert.Equal("Cancelling...", ResourceStrings.GetCode("UICode_", "Cancelling..."));
+        }
+
+        [Fact]
+        public void AnotherLanguageIsReadWithoutSwitching()
+        {
+            Assert.Equal("German", ResourceStrings.CurrentUIStrings.GetStringInLanguage("UICode_LanguageNameInEnglish", "deu"));
+            Assert.Equal("English", ResourceStrings.CurrentUIStrings["UICode_LanguageNameInEnglish"]);
+        }
     }
 }

@@ -675,6 +675,7 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
             IEnumerable<LicenseViewModel> itemsToBorrow = GrantedLicenses.Where(lvm => lvm.BorrowUntil >= DateTime.Today);
             operationViewModel.Borrow(itemsToBorrow);
             _dialogService.ShowDialog(this, operationViewModel);
+            operationViewModel.Dispose();
         }
 
         private bool CanBorrow
@@ -705,6 +706,7 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
             IEnumerable<LicenseViewModel> itemsToReturn = BorrowedLicenses.Where(lvm => lvm.ReturnLoan == true);
             operationViewModel.ReturnBorrowed(itemsToReturn);
             _dialogService.ShowDialog(this, operationViewModel);
+            operationViewModel.Dispose();
             
         }
 
@@ -761,6 +763,8 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
                             MessageBox.Show(ce.BareMessage, title, MessageBoxButton.OK, MessageBoxImage.Hand);
                         }            
                         OnPropertyChanged("CurrentLanguageCode");
+                        // The window title is made from the interface texts too.
+                        OnPropertyChanged("DisplayName");
                      }
                  }
             }
