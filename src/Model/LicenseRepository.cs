@@ -237,8 +237,8 @@ namespace Tekla.Technology.Licenses.Model
                 result = Launcher.ServerReturn(license.License, Server, license.License.FulfillmentId);
                 if (result == 0)
                 {
-                    // Keeps the granted list in step with the server after a successful return.
-                    _grantedLicenses.Remove(license.License);
+                    // Keeps the borrowed list in step with the server after a successful return.
+                    _borrowedLicenses.Remove(license.License);
                     _uiThread.Send(RaiseLicenseReturnedEvent, new LicenseBorrowEventArgs(LicenseBorrowEventArgs.ActionType.Returned, result, null, license));
                 }
                 else
@@ -324,6 +324,7 @@ namespace Tekla.Technology.Licenses.Model
             if (key != null)
             {
                 object value = key.GetValue("License");
+                key.Close();
                 if (value != null)
                 {
                     _teklaLicFile = value as string;

@@ -1,13 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Tekla.Technology.Licenses.Model;
 using Xunit;
 
 namespace Tekla.Technology.Licenses.Tests
 {
     /// <summary>
-    /// Runs Launcher through the licensing stand-in in stubs/, as LicenseRepository calls it.
+    /// Runs Launcher, and LicenseRepository through it, on the licensing stand-in in stubs/.
     /// </summary>
     public class LauncherTests : IDisposable
     {
@@ -52,6 +55,23 @@ namespace Tekla.Technology.Licenses.Tests
             Assert.Equal(DateTime.MaxValue, second.Expiration);
             Assert.Null(past);
             Assert.Contains("FUL-2", _launcher.GetLicenseStatuses(null));
+        }
+
+        [Fact]
+        public void ALicenceStoredTwiceIsListedOnce()
+        {
+            string line = "0\t1\t0\tACT-1\tABCDEFULL;VERSION=2026\tFUL-1\t2027-01-31\t1\t7\t27001@here\t\tORD-1\t\tfloating";
+            UseStorage(_storage, line, line, line.Replace("FUL-1", "FUL-2"));
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            List<License> listed = null;
+            using (LicenseRepository repository = new LicenseRepository())
+            {
+                Assert.Equal(0, repository.Launcher.LibraryInit());
+                repository.BorrowedLicensesLoaded += (sender, e) => { if (e != null) listed = e.NewLicenses; };
+                repository.ViewBorrowed();
+            }
+
+            Assert.Equal(new[] { "FUL-1", "FUL-2" }, listed.Select(l => l.FulfillmentId));
         }
 
         [Fact]

@@ -369,7 +369,6 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
 
         private void PackReport()
         {
-            string reportText = CreateReport();
             // A fresh random folder under temp, used to collect files for the zip. It is deleted
             // after packing.
             string reportPath = GetTempDirectory();
@@ -381,6 +380,7 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
 
             try
             {
+                string reportText = CreateReport();
                 newReportPath = GetTempPath() + "Tekla Structures License Borrow Tool\\Reports";
 
                 if (!Directory.Exists(newReportPath))
@@ -518,8 +518,7 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
         /// </summary>
         private void CreatePackage(string outPathname, string folderName)
         {
-            FileStream fileStream = new FileStream(outPathname, FileMode.Create);
-
+            using (FileStream fileStream = new FileStream(outPathname, FileMode.Create))
             using (Package package = Package.Open(fileStream, FileMode.OpenOrCreate))
             {
                 var fileNames = Directory.GetFiles(folderName);
@@ -537,7 +536,6 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
                     }
                 }
             }
-            fileStream.Close();
         }
 
         private static void CopyStream(Stream source, Stream target)
@@ -555,10 +553,9 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
 
             string resultMessage = Task<string>.Factory.StartNew(() =>
             {
-                string reportText = CreateReport();
-
                 try
                 {
+                    string reportText = CreateReport();
                     string newReportPath = GetTempPath() + "Tekla Structures License Borrow Tool\\Reports";
 
                     if (!Directory.Exists(newReportPath))

@@ -366,7 +366,7 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
             string localdir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             // Returns null when reading succeeds. Otherwise it returns the messages that are
             // listed in the dialog below.
-            List<string> errors = _licenseRepository.ReadProductIdentification(".");
+            List<string> errors = _licenseRepository.ReadProductIdentification(localdir);
             OnPropertyChanged("LicensesContainStartDate");
             OnPropertyChanged("LicensesContainExpirationDate");
             CancellationToken result = new CancellationTokenSource().Token;            
