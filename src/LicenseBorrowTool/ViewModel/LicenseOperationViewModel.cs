@@ -375,7 +375,6 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
             string newReportPath;
             int reportIndex;
             string reportCreatePath;
-            string teklaLicPath;
             string teklaLicDir;
 
             try
