@@ -369,11 +369,11 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
             List<string> errors = _licenseRepository.ReadProductIdentification(localdir);
             OnPropertyChanged("LicensesContainStartDate");
             OnPropertyChanged("LicensesContainExpirationDate");
-            CancellationToken result = new CancellationTokenSource().Token;            
+            CancellationToken token = new CancellationTokenSource().Token;            
             IsProcessing = true;
             // Reads borrowed licenses in the background. The results arrive through
             // OnBorrowedLicensesLoaded, and OnOperationEnded with ReadDone clears IsProcessing.
-            Task t = new Task(() =>_licenseRepository.ViewBorrowed() , result, TaskCreationOptions.AttachedToParent);
+            Task t = new Task(() =>_licenseRepository.ViewBorrowed() , token, TaskCreationOptions.AttachedToParent);
             t.Start();
             
             if (errors != null)
@@ -607,10 +607,10 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
             viewModel.FileName = "standard.tpi";
             if (_dialogService.ShowOpenFileDialog(this, viewModel))
             {
-                LicenseStorage.FileReadStatus fileLocked = LicenseStorage.FileReadStatus.OK;
+                LicenseStorage.FileReadStatus readStatus = LicenseStorage.FileReadStatus.OK;
                 // The date-column flags are refreshed only when the read succeeds. The status is
                 // checked in every case, because a successful read can still report DecryptingAid.
-                if (_licenseRepository.ReadFromFile(viewModel.FileName, out fileLocked))
+                if (_licenseRepository.ReadFromFile(viewModel.FileName, out readStatus))
                 {
                     OnPropertyChanged("LicensesContainStartDate");
                     OnPropertyChanged("LicensesContainExpirationDate"); 
@@ -618,19 +618,19 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
                 
                 // DecryptingAid means some licenses in the file could not be shown. The user is
                 // told to regenerate the file rather than shown a plain read failure.
-                if (fileLocked == LicenseStorage.FileReadStatus.DecryptingAid)
+                if (readStatus == LicenseStorage.FileReadStatus.DecryptingAid)
                 {
                     string message = ResourceStrings.GetCode("UIMessageCode_", "Unable to show some license(s) from the TPI file. Please regenerate the TPI file with a newer version of the License Administration Tool.");
                     title = ResourceStrings.GetCode("UITitleCode_", "Reading License(s) Failed");
                     _dialogService.ShowMessageBox(this, message, title, MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
-                else if (fileLocked == LicenseStorage.FileReadStatus.Locked)
+                else if (readStatus == LicenseStorage.FileReadStatus.Locked)
                 {
                     title = ResourceStrings.GetCode("UITitleCode_","Select Product ID file");
                     string message = ResourceStrings.GetCode("UICode_", "Reading of the Product ID File Failed");
                     _dialogService.ShowMessageBox(this, message, title, MessageBoxButton.OK, MessageBoxImage.Hand);                    
                 }
-                else if (fileLocked == LicenseStorage.FileReadStatus.Failed )
+                else if (readStatus == LicenseStorage.FileReadStatus.Failed )
                 {
                     title = ResourceStrings.GetCode("UITitleCode_", "Select Product ID file");
                     string message = ResourceStrings.GetCode("UICode_", "Reading of the Product ID File Failed");
@@ -730,8 +730,8 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool.ViewModel
             // A refresh has no item count, so it uses a fixed scale of 100.
             Progress.Maximum = 100;
             Progress.Increment("Refreshing...");
-            CancellationToken result = new CancellationTokenSource().Token;
-            Task t = new Task(() => _licenseRepository.ViewBorrowed(), result, TaskCreationOptions.AttachedToParent);
+            CancellationToken token = new CancellationTokenSource().Token;
+            Task t = new Task(() => _licenseRepository.ViewBorrowed(), token, TaskCreationOptions.AttachedToParent);
             t.Start();
         }
 
