@@ -40,9 +40,9 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool
 
             try
             {
-                System.Reflection.Assembly Asy = System.Reflection.Assembly.GetExecutingAssembly();
-                System.Version v = Asy.GetName().Version;
-                string cV = v.ToString();
+                System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                System.Version v = assembly.GetName().Version;
+                string currentVersion = v.ToString();
 
                 // Did the version number change since last run? Then upgrade settings keeping user settings
                 if (Settings.Default.ApplicationVersion != v.ToString())
@@ -50,24 +50,24 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool
                     // Copies the settings saved by the previous version, so user choices survive a
                     // version change.
                     Settings.Default.Upgrade();
-                    Settings.Default.ApplicationVersion = cV;
+                    Settings.Default.ApplicationVersion = currentVersion;
                     Settings.Default.Save();
                 }
             }
             catch (ArgumentException eAE)
             {
                 // Seems that the initialization files could not be found - inform the user
-                String execName = eAE.InnerException != null ? eAE.InnerException.Message : eAE.Message;
+                String errorMessage = eAE.InnerException != null ? eAE.InnerException.Message : eAE.Message;
                 // Cuts the message before the first '(' together with the character before it,
                 // e.g. "Access denied (x)" becomes "Access denied". A '(' at position 0 is left in
                 // place.
-                if (execName.IndexOf('(') > 0) execName = execName.Substring(0, execName.IndexOf('(') - 1);
+                if (errorMessage.IndexOf('(') > 0) errorMessage = errorMessage.Substring(0, errorMessage.IndexOf('(') - 1);
 
-                if (execName.StartsWith("The parameter '"))
-                    execName = "One or more initialization files are missing. Please reinstall License Borrow Tool.";
+                if (errorMessage.StartsWith("The parameter '"))
+                    errorMessage = "One or more initialization files are missing. Please reinstall License Borrow Tool.";
 
                 // Show the exception info to the user
-                MessageBox.Show(execName,
+                MessageBox.Show(errorMessage,
                                 "Tekla Structures License Borrow Tool",
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Hand);
@@ -82,10 +82,10 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool
             }
             catch (Exception eE)
             {
-                String execName = eE.InnerException != null ? eE.InnerException.Message : eE.Message;
-                if (execName.IndexOf('(') > 0) execName = execName.Substring(0, execName.IndexOf('(') - 1);
+                String errorMessage = eE.InnerException != null ? eE.InnerException.Message : eE.Message;
+                if (errorMessage.IndexOf('(') > 0) errorMessage = errorMessage.Substring(0, errorMessage.IndexOf('(') - 1);
 
-                MessageBox.Show(execName,
+                MessageBox.Show(errorMessage,
                                 "Tekla Structures License Borrow Tool",
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Hand);
@@ -106,24 +106,24 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool
                 // occurrence is handled. A flag with nothing after it is simply removed.
                 if (argsList.Contains("-l"))
 				{
-                    int langSet = argsList.IndexOf("-l");
-					if ((langSet + 1) < argsList.Count)
+                    int languageIndex = argsList.IndexOf("-l");
+					if ((languageIndex + 1) < argsList.Count)
 					{
-						Settings.Default.Language = argsList[langSet + 1];
-                        argsList.RemoveAt(langSet + 1);
+						Settings.Default.Language = argsList[languageIndex + 1];
+                        argsList.RemoveAt(languageIndex + 1);
 					}
-					argsList.RemoveAt(langSet);
+					argsList.RemoveAt(languageIndex);
 				}
 
                 if (argsList.Contains("-s"))
                 {
-                    int setServer = argsList.IndexOf("-s");
-                    if ((setServer + 1) < argsList.Count)
+                    int serverIndex = argsList.IndexOf("-s");
+                    if ((serverIndex + 1) < argsList.Count)
                     {
-                        Settings.Default.Server = argsList[setServer + 1];
-                        argsList.RemoveAt(setServer + 1);
+                        Settings.Default.Server = argsList[serverIndex + 1];
+                        argsList.RemoveAt(serverIndex + 1);
                     }
-                    argsList.RemoveAt(setServer);
+                    argsList.RemoveAt(serverIndex);
                 }
 
                 // The domain name is compared case-insensitively. Outside this domain,
