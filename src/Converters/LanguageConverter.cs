@@ -23,15 +23,15 @@ namespace Tekla.Technology.Licenses.Converters
 
                 String inputValue = ((string)value).Trim();
 
-                String languageCode = parameter as String;
+                String keyPrefix = parameter as String;
 
-                if (languageCode.Equals("UICode_LanguageNameInEnglish"))
+                if (keyPrefix.Equals("UICode_LanguageNameInEnglish"))
                     info = Tekla.Technology.Licenses.LicenseBorrowTool.ResourceStrings.CurrentUIStrings.GetStringInLanguage("UICode_LanguageNameInEnglish", inputValue);
 				else
 				{
                     // The key is the parameter, "_", then only the letters and digits of the
                     // value, e.g. "Name" and " en-US " give "Name_enUS".
-                    StringBuilder key = new StringBuilder(languageCode);
+                    StringBuilder key = new StringBuilder(keyPrefix);
 					key.Append("_");
 					for (int i = 0; i < inputValue.Length; ++i)
 					{
