@@ -12,7 +12,7 @@ namespace Tekla.Technology.Licenses.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             if (value is DateTime && (DateTime)value != DateTime.MinValue)
-                return (DateTime?)value;
+                return value;
             return null;
         }
 
