@@ -45,7 +45,7 @@ namespace Tekla.Technology.Licenses.LicenseBorrowTool
                 string currentVersion = v.ToString();
 
                 // Did the version number change since last run? Then upgrade settings keeping user settings
-                if (Settings.Default.ApplicationVersion != v.ToString())
+                if (Settings.Default.ApplicationVersion != currentVersion)
                 {
                     // Copies the settings saved by the previous version, so user choices survive a
                     // version change.
